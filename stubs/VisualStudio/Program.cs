@@ -62,7 +62,7 @@ namespace VisualStudio
     {
         public readonly DTE2 Dte;
         public readonly HashSet<string> Commands = new HashSet<string>();
-        public Document ActiveDocument;
+        private Document activeDocument;
 
         public Host( params string[] folders )
         {
@@ -78,7 +78,7 @@ namespace VisualStudio
             Dte = Stub.Of<DTE2>( new Members {
                 { "get_Solution", a => solution },
                 { "get_ItemOperations", a => itemOperations },
-                { "get_ActiveDocument", a => ActiveDocument },
+                { "get_ActiveDocument", a => activeDocument },
                 { "get_Commands", a => Stub.Of<Commands2>( new Members { { "AddNamedCommand2", Register } } ) } } );
         }
 
@@ -114,7 +114,7 @@ namespace VisualStudio
         private object Open( string path )
         {
             Console.WriteLine( "Opened " + path );
-            ActiveDocument = Stub.Of<Document>( new Members { { "get_FullName", a => path } } );
+            activeDocument = Stub.Of<Document>( new Members { { "get_FullName", a => path } } );
             return null;
         }
 
