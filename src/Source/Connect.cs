@@ -222,18 +222,18 @@ namespace SolutionOpen
                             filePaths[ path ] = path;
                         }
                     }
+                }
 
-                    // search for project items in sub-folders recursively
-                    if ( projectItem.ProjectItems != null )
-                    {
-                        FindFiles( projectItem.ProjectItems, ref filePaths );
-                    }
+                // search for project items in sub-folders recursively
+                if ( projectItem.ProjectItems != null )
+                {
+                    FindFiles( projectItem.ProjectItems, ref filePaths );
+                }
 
-                    // also search files in virtual subprojects
-                    if ( projectItem.SubProject != null )
-                    {
-                        FindFiles( projectItem.SubProject.ProjectItems, ref filePaths );
-                    }
+                // also search files in virtual subprojects
+                if ( projectItem.SubProject != null )
+                {
+                    FindFiles( projectItem.SubProject.ProjectItems, ref filePaths );
                 }
             }
         }

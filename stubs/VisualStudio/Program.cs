@@ -69,8 +69,7 @@ namespace VisualStudio
             Solution solution = Stub.Of<Solution>( new Members {
                 { "get_Projects", a => Stub.Of<Projects>( new Members {
                     { "get_Count", b => folders.Length },
-                    { "Item", b => Stub.Of<Project>( new Members {
-                        { "get_ProjectItems", c => Items( Path.GetFullPath( folders[ Convert.ToInt32( b[ 0 ] ) - 1 ] ) ) } } ) } } ) } } );
+                    { "Item", b => Project( Path.GetFullPath( folders[ Convert.ToInt32( b[ 0 ] ) - 1 ] ) ) } } ) } } );
 
             ItemOperations itemOperations = Stub.Of<ItemOperations>( new Members {
                 { "OpenFile", a => Open( (string) a[ 0 ] ) } } );
@@ -82,25 +81,33 @@ namespace VisualStudio
                 { "get_Commands", a => Stub.Of<Commands2>( new Members { { "AddNamedCommand2", Register } } ) } } );
         }
 
+        private static Project Project( string folder )
+        {
+            return Stub.Of<Project>( new Members { { "get_ProjectItems", a => Items( folder ) } } );
+        }
+
         // A folder's items are read from the disk each time they are listed, as a project file would be read again.
+        // A sub-folder that holds a project file (*.*proj) is a sub-project: an entry with no files of its own.
         private static ProjectItems Items( string folder )
         {
             return Stub.Of<ProjectItems>( new Members {
                 { "GetEnumerator", a => Directory.GetDirectories( folder ).OrderBy( d => d )
-                    .Select( d => Item( d, EnvDTE.Constants.vsProjectItemKindPhysicalFolder, Items( d ) ) )
+                    .Select( d => Directory.GetFiles( d, "*.*proj" ).Length > 0
+                        ? Item( null, EnvDTE.Constants.vsProjectItemKindSubProject, null, Project( d ) )
+                        : Item( d, EnvDTE.Constants.vsProjectItemKindPhysicalFolder, Items( d ), null ) )
                     .Concat( Directory.GetFiles( folder ).OrderBy( f => f )
-                    .Select( f => Item( f, EnvDTE.Constants.vsProjectItemKindPhysicalFile, null ) ) )
+                    .Select( f => Item( f, EnvDTE.Constants.vsProjectItemKindPhysicalFile, null, null ) ) )
                     .ToList().GetEnumerator() } } );
         }
 
-        private static ProjectItem Item( string path, string kind, ProjectItems items )
+        private static ProjectItem Item( string path, string kind, ProjectItems items, Project subProject )
         {
             return Stub.Of<ProjectItem>( new Members {
                 { "get_Kind", a => kind },
-                { "get_FileCount", a => (short) 1 },
+                { "get_FileCount", a => (short) ( path == null ? 0 : 1 ) },
                 { "get_FileNames", a => path.Replace( '/', '\\' ) },
                 { "get_ProjectItems", a => items },
-                { "get_SubProject", a => null } } );
+                { "get_SubProject", a => subProject } } );
         }
 
         private object Register( object[] args )

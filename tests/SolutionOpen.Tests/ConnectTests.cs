@@ -133,16 +133,18 @@ namespace SolutionOpen.Tests
         }
 
         [Fact]
-        public void SolutionOpenOpensTheChosenFileFromAnySubFolder()
+        public void SolutionOpenOpensTheChosenFileFromAnySubFolderOrSubProject()
         {
             MakeFile( "app/main.cpp" );
             string socket = MakeFile( "app/src/net/Socket.cpp" );
             MakeFile( "lib/Foo.h" );
+            MakeFile( "lib/plugin/Plugin.vcxproj" );
+            MakeFile( "lib/plugin/Plugin.cpp" );
             Load( "app", "lib" );
 
             RunSolutionOpen( form =>
             {
-                Assert.Equal( new[] { "Foo.h", "main.cpp", "Socket.cpp" }, Listed( form ) );
+                Assert.Equal( new[] { "Foo.h", "main.cpp", "Plugin.cpp", "Plugin.vcxproj", "Socket.cpp" }, Listed( form ) );
                 Search( form, "sock" );
                 Assert.Equal( new[] { "Socket.cpp" }, Listed( form ) );
                 Assert.Equal( "1", Control<TextBox>( form, "numberOfMatchingFiles" ).Text );
