@@ -234,12 +234,12 @@ namespace SolutionOpen
             }
 		}
 
-        private void listBox1_DoubleClick( object sender, System.EventArgs e )
+        private void matchingFiles_DoubleClick( object sender, System.EventArgs e )
         {
             Accept();
         }
 
-        private void listBox1_KeyDown( object sender, KeyEventArgs e )
+        private void matchingFiles_KeyDown( object sender, KeyEventArgs e )
         {
             if ( e.KeyData.Equals( Keys.Return ) )
             {
@@ -255,12 +255,12 @@ namespace SolutionOpen
             }
         }
 
-        private void button1_Click( object sender, System.EventArgs e )
+        private void openButton_Click( object sender, System.EventArgs e )
         {
             Accept();
         }
 
-        private void button2_Click( object sender, System.EventArgs e )
+        private void cancelButton_Click( object sender, System.EventArgs e )
         {
             Abort();
         }
@@ -342,7 +342,7 @@ namespace SolutionOpen
             this.openButton.Size = new System.Drawing.Size(69, 22);
             this.openButton.TabIndex = 2;
             this.openButton.Text = "Open";
-            this.openButton.Click += new System.EventHandler(this.button1_Click);
+            this.openButton.Click += new System.EventHandler(this.openButton_Click);
             // 
             // matchingFilesLabel
             // 
@@ -361,7 +361,7 @@ namespace SolutionOpen
             this.cancelButton.Size = new System.Drawing.Size(69, 22);
             this.cancelButton.TabIndex = 3;
             this.cancelButton.Text = "Cancel";
-            this.cancelButton.Click += new System.EventHandler(this.button2_Click);
+            this.cancelButton.Click += new System.EventHandler(this.cancelButton_Click);
             // 
             // numberOfMatchingFiles
             // 
@@ -415,8 +415,8 @@ namespace SolutionOpen
             this.matchingFiles.TabIndex = 1;
             this.matchingFiles.UseCompatibleStateImageBehavior = false;
             this.matchingFiles.View = System.Windows.Forms.View.Details;
-            this.matchingFiles.DoubleClick += new System.EventHandler(this.listBox1_DoubleClick);
-            this.matchingFiles.KeyDown += new System.Windows.Forms.KeyEventHandler(this.listBox1_KeyDown);
+            this.matchingFiles.DoubleClick += new System.EventHandler(this.matchingFiles_DoubleClick);
+            this.matchingFiles.KeyDown += new System.Windows.Forms.KeyEventHandler(this.matchingFiles_KeyDown);
             // 
             // FileName
             // 
