@@ -144,9 +144,7 @@ namespace SolutionOpen
 		{
 			string tokens = this.searchTokens.Text.ToLower();
 
-			string ftokens = tokens;
-
-			string[] ss = ftokens.Split( new char[] { ' ' } );
+			string[] ss = tokens.Split( new char[] { ' ' } );
 
 			List<Regex> regexen = new List<Regex>();
 
@@ -481,7 +479,7 @@ namespace SolutionOpen
         {
             base.OnKeyPress( e );
 
-            if (!Char.IsDigit(e.KeyChar) && e.KeyChar != (char) 8 )
+            if (!Char.IsDigit(e.KeyChar) && e.KeyChar != (char) Keys.Back )
             {
                 e.Handled = true;
             }

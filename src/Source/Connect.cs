@@ -90,7 +90,7 @@ namespace SolutionOpen
                      commandName == "SolutionOpen.Connect.HeaderFlip" ||
                      commandName == "SolutionOpen.Connect.RefreshFileList" )
                 {
-                    status = ( vsCommandStatus ) vsCommandStatus.vsCommandStatusEnabled | vsCommandStatus.vsCommandStatusSupported;
+                    status = vsCommandStatus.vsCommandStatusEnabled | vsCommandStatus.vsCommandStatusSupported;
                 }
             }
         }
@@ -215,7 +215,7 @@ namespace SolutionOpen
                 {
                     if ( projectItem.Kind == EnvDTE.Constants.vsProjectItemKindPhysicalFile )
                     {
-                        string path = projectItem.get_FileNames( (short) i );
+                        string path = projectItem.get_FileNames( i );
 
                         if ( path != null )
                         {
