@@ -164,30 +164,30 @@ namespace SolutionOpen
 
 			List<ListViewItem> items = new List<ListViewItem>();
 
-            foreach ( string key in pathNames.Values )
+            foreach ( string fullPath in pathNames.Values )
 			{
-                int idx = key.LastIndexOf( '\\' );
+                int idx = fullPath.LastIndexOf( '\\' );
 
                 if ( idx > 0 )
                 {
-                    string fname = key.Substring( idx + 1 );
+                    string fname = fullPath.Substring( idx + 1 );
                     string lowerName = fname.ToLower();
 
-                    string path = key.Substring( 0, idx );
+                    string path = fullPath.Substring( 0, idx );
 
-					bool bm = true;
+					bool matchesAll = true;
 
 					foreach ( Regex re in regexen )
 					{
                         if ( !re.IsMatch( lowerName ) )
 						{
-							bm = false;
+							matchesAll = false;
 
 							break;
 						}
 					}
 
-					if ( bm )
+					if ( matchesAll )
 					{
                         items.Add( new ListViewItem( new string[] { fname, path } ) );
 					}

@@ -97,12 +97,12 @@ namespace SolutionOpen
 
         private string BaseName( string fullName )
         {
-            int idx1 = fullName.LastIndexOfAny( @"\/".ToCharArray() ) + 1;
-            int idx2 = fullName.IndexOf( '.', idx1 );
+            int nameStart = fullName.LastIndexOfAny( @"\/".ToCharArray() ) + 1;
+            int firstDot = fullName.IndexOf( '.', nameStart );
 
-            if ( idx2 > 0 )
+            if ( firstDot > 0 )
             {
-                return fullName.Substring( idx1, idx2 - idx1);
+                return fullName.Substring( nameStart, firstDot - nameStart);
             }
 
             return fullName;
