@@ -4,10 +4,8 @@ using System.ComponentModel;
 using System.Data;
 using System.Drawing;
 using System.IO;
-using System.Net.Sockets;
 using System.Text.RegularExpressions;
 
-using System.Data.SqlClient;
 using System.Collections.Specialized;
 
 using System.Windows.Forms;
